@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace BrinoVia.Views;
+
+public partial class NewsView : UserControl
+{
+    /// <summary>
+    /// No logic here; the view works only through bindings in its XAML.
+    /// </summary>
+    public NewsView() => InitializeComponent();
+}

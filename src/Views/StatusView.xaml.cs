@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace BrinoVia.Views;
+
+public partial class StatusView : UserControl
+{
+    /// <summary>
+    /// No logic here; the view works only through bindings in its XAML.
+    /// </summary>
+    public StatusView() => InitializeComponent();
+}
