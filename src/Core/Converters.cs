@@ -61,3 +61,13 @@ public class EqualsConverter : IValueConverter
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         => value is bool b && b && parameter != null ? parameter : Binding.DoNothing;
 }
+
+/// <summary>Kehrt einen bool um, z. B. für IsEnabled. Alles außer true zählt als false.</summary>
+public class InvertBoolConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => !(value is bool b && b);
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        => !(value is bool b && b);
+}

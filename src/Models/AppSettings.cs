@@ -3,9 +3,16 @@ using System.Text.Json;
 
 namespace BrinoVia.Models;
 
-/// <summary>Art, wie FiveM verbunden wird: über die Serveradresse oder den CFX-Code.</summary>
+/// <summary>
+/// Art, wie FiveM gestartet wird: automatisch, über die fivem://-Verknüpfung, FiveM.exe mit der
+/// fivem://-Adresse oder mit +connect; dazu die Verbindung über die Serveradresse oder den CFX-Code.
+/// </summary>
 public enum LaunchMethod
 {
+    Auto,
+    Protocol,
+    ExeUri,
+    ExePlusConnect,
     ServerAddress,
     CfxCode
 }

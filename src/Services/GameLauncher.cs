@@ -1,8 +1,18 @@
 using System.Diagnostics;
+using System.IO;
 using BrinoVia.Models;
 using Microsoft.Win32;
 
 namespace BrinoVia.Services;
+
+/// <summary>Ergebnis eines Startversuchs.</summary>
+public enum LaunchOutcome
+{
+    Started,
+    AlreadyRunning,
+    NotFound,
+    Error
+}
 
 /// <summary>
 /// Command is the command line shown to the user. It is empty when nothing was started.

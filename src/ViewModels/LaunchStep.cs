@@ -3,6 +3,16 @@ using BrinoVia.Core;
 
 namespace BrinoVia.ViewModels;
 
+/// <summary>Zustand eines Startschritts.</summary>
+public enum StepState
+{
+    Pending,
+    Running,
+    Done,
+    Warning,
+    Failed
+}
+
 /// <summary>
 /// One row of the launch checklist. Icon, IconBrush and TitleBrush all derive from State.
 /// </summary>

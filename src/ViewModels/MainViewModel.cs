@@ -380,7 +380,7 @@ public class MainViewModel : ObservableObject
             step = LaunchSteps[3];
             step.State = StepState.Running;
             step.Detail = ConnectUri;
-            var result = _game.Connect(Settings, includeJoinCode: true);
+            var result = _game.Connect(Settings);
             // Shows the issued command when there is one, otherwise the result message.
             step.Detail = result.Command.Length > 0 ? result.Command : result.Message;
             if (!result.Success)
