@@ -71,3 +71,16 @@ public class InvertBoolConverter : IValueConverter
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         => !(value is bool b && b);
 }
+
+/// <summary>
+/// Ordner, der die Datei eines Pfads enthält, z. B. für "Ordner öffnen". Ein leerer Pfad gibt "",
+/// das nichts öffnet.
+/// </summary>
+public class DirectoryNameConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => System.IO.Path.GetDirectoryName(value as string) ?? "";
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}

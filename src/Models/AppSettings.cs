@@ -40,6 +40,8 @@ public class AppSettings
     public string TeamSpeakNickname { get; set; } = "";
     public string TeamSpeakPassword { get; set; } = "";
     public bool AutoStartTeamSpeak { get; set; } = true;
+    /// <summary>Beim Launch mit dem TeamSpeak-Server verbinden, nicht nur TeamSpeak starten.</summary>
+    public bool AutoJoinTeamSpeak { get; set; } = true;
     public bool CloseOnLaunch { get; set; }
     public bool MinimizeOnLaunch { get; set; } = true;
 

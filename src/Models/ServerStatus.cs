@@ -42,8 +42,21 @@ public class ServerStatus : ObservableObject
     /// <summary>Roundtrip der letzten Abfrage; -1 wenn sie fehlgeschlagen ist.</summary>
     public int PingMs { get => _pingMs; set => Set(ref _pingMs, value); }
 
-    public System.DateTime LastChecked { get => _lastChecked; set => Set(ref _lastChecked, value); }
-    public string? Error { get => _error; set => Set(ref _error, value); }
+    /// <summary>
+    /// UpdatedText depends on LastChecked and Error, so both setters also announce it.
+    /// </summary>
+    public System.DateTime LastChecked { get => _lastChecked; set { if (Set(ref _lastChecked, value)) OnPropertyChanged(nameof(UpdatedText)); } }
+    public string? Error { get => _error; set { if (Set(ref _error, value)) OnPropertyChanged(nameof(UpdatedText)); } }
+
+    /// <summary>
+    /// The error of the last refresh when there is one, else how long ago LastChecked was, e.g.
+    /// "12 Sekunden" or "3 Minuten".
+    /// </summary>
+    public string UpdatedText => Error ?? (System.DateTime.Now - LastChecked) switch
+    {
+        { TotalMinutes: < 1 } ago => $"{(int)ago.TotalSeconds} Sekunden",
+        var ago => $"{(int)ago.TotalMinutes} Minuten",
+    };
     /// <summary>
     /// A plain list: adding, clearing or sorting raises no change notification.
     /// </summary>

@@ -366,8 +366,9 @@ public class MainViewModel : ObservableObject
                 await Task.Delay(120);
                 // Runs off the UI thread. A TeamSpeak failure is only a warning, and the launch
                 // continues.
+                // Without AutoJoinTeamSpeak no address is passed, so TeamSpeak only starts.
                 var ts = await Task.Run(() => _teamSpeak.EnsureRunningAndConnect(
-                    Settings.TeamSpeakPath, Settings.TeamSpeakAddress, Settings.TeamSpeakNickname, Settings.TeamSpeakPassword));
+                    Settings.TeamSpeakPath, Settings.AutoJoinTeamSpeak ? Settings.TeamSpeakAddress : null, Settings.TeamSpeakNickname, Settings.TeamSpeakPassword));
                 step.State = ts.Success ? StepState.Done : StepState.Warning;
                 step.Detail = ts.Message;
                 TeamSpeakRunning = _teamSpeak.IsRunning;

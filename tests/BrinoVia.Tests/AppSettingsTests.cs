@@ -12,13 +12,13 @@ public class AppSettingsTests
         new AppSettings
         {
             CfxJoinCode = "abc123", TeamSpeakPassword = "geheim", StatusIntervalSeconds = 45,
-            LaunchMethod = LaunchMethod.ExePlusConnect, MinimizeOnLaunch = false,
+            LaunchMethod = LaunchMethod.ExePlusConnect, MinimizeOnLaunch = false, AutoJoinTeamSpeak = false,
         }.Save();
 
         var loaded = AppSettings.Load();
 
-        Assert.Equal(("abc123", "geheim", 45, LaunchMethod.ExePlusConnect, false),
-            (loaded.CfxJoinCode, loaded.TeamSpeakPassword, loaded.StatusIntervalSeconds, loaded.LaunchMethod, loaded.MinimizeOnLaunch));
+        Assert.Equal(("abc123", "geheim", 45, LaunchMethod.ExePlusConnect, false, false),
+            (loaded.CfxJoinCode, loaded.TeamSpeakPassword, loaded.StatusIntervalSeconds, loaded.LaunchMethod, loaded.MinimizeOnLaunch, loaded.AutoJoinTeamSpeak));
         Assert.Contains("\"ExePlusConnect\"", File.ReadAllText(AppSettings.FilePath));
     }
 

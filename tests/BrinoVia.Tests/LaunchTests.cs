@@ -69,6 +69,18 @@ public class LaunchTests : IDisposable
     }
 
     [Fact]
+    public void EnsureRunningAndConnect_WithoutAddress_OnlyStartsClient()
+    {
+        var teamSpeak = new TeamSpeakService();
+
+        var result = teamSpeak.EnsureRunningAndConnect(Script("ts3client_win64.exe"), null, "Max", null);
+
+        Assert.True(result.Success);
+        Assert.Empty(RecordedArguments());
+        WaitUntil(() => !teamSpeak.IsRunning);
+    }
+
+    [Fact]
     public void BuildConnectUrl_SplitsPortEscapesAndDropsPrefix()
     {
         Assert.Equal("ts3server://ts.seldevia.example?port=9987&nickname=Max%20M%C3%BCller&password=a%26b%3Fc&addbookmark=SeldeVia%20RP",
@@ -81,7 +93,7 @@ public class LaunchTests : IDisposable
     private string Script(string name, string body = "")
     {
         var path = Path.Combine(_dir, name);
-        File.WriteAllText(path, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.tmp\" && mv \"$0.tmp\" \"$(dirname \"$0\")/args.txt\"\n" + body + "\n");
+        File.WriteAllText(path, "#!/bin/sh\nfor a in \"$@\"; do printf '%s\\n' \"$a\"; done > \"$0.tmp\" && mv \"$0.tmp\" \"$(dirname \"$0\")/args.txt\"\n" + body + "\n");
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return path;
     }

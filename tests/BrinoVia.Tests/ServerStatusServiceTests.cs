@@ -33,7 +33,7 @@ public class ServerStatusServiceTests
         Assert.Equal(4, status.Queue);
         Assert.Equal(["Alex", "bob"], status.PlayerList.Select(p => p.Name));
         Assert.Null(status.Error);
-        Assert.NotEqual(default, status.LastChecked);
+        Assert.Equal("0 Sekunden", status.UpdatedText);
     }
 
     [Fact]
@@ -49,6 +49,7 @@ public class ServerStatusServiceTests
         Assert.Equal("3 / 48", status.SlotText);
         Assert.Equal(-1, status.PingMs);
         Assert.Equal("Keine Verbindung zu city-portal.example.", status.Error);
+        Assert.Equal(status.Error, status.UpdatedText);
     }
 
     [Fact]
@@ -62,6 +63,19 @@ public class ServerStatusServiceTests
 
         Assert.False(status.Online);
         Assert.Equal("Status konnte nicht abgerufen werden.", status.Error);
+    }
+
+    [Fact]
+    public void UpdatedText_CountsMinutesAfterAMinute_AndIsRaisedWithLastChecked()
+    {
+        var status = new ServerStatus();
+        var raised = new List<string?>();
+        status.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+
+        status.LastChecked = DateTime.Now.AddSeconds(-190);
+
+        Assert.Equal("3 Minuten", status.UpdatedText);
+        Assert.Contains(nameof(ServerStatus.UpdatedText), raised);
     }
 
     [Fact]
