@@ -47,7 +47,7 @@ public partial class NewsService
     /// A p consisting only of one &lt;strong&gt; element is treated as a heading, e.g.
     /// "&lt;p&gt;&lt;strong&gt;Regeln&lt;/strong&gt;&lt;/p&gt;".
     /// </summary>
-    [GeneratedRegex("^<strong>(?<c>.*)</strong>$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
+    [GeneratedRegex("^<strong>(?<c>(?:(?!</strong>).)*)</strong>$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex OnlyStrongRegex();
     [GeneratedRegex("<[^>]+>")]
     private static partial Regex TagRegex();
@@ -75,7 +75,7 @@ public partial class NewsService
                 Title = title,
                 Excerpt = Clean(ExcerptRegex().Match(body).Groups["e"].Value),
                 Url = AbsoluteUrl(m.Groups["href"].Value),
-                ImageUrl = ThumbRegex().Match(body).Groups["url"].Value,
+                ImageUrl = AbsoluteUrl(ThumbRegex().Match(body).Groups["url"].Value),
             };
 
             // A missing time tag gives an empty string, so parsing fails and Published stays
@@ -101,7 +101,7 @@ public partial class NewsService
         {
             Url = item.Url,
             DateText = item.DateText,
-            ImageUrl = leadImage.Length > 0 ? leadImage : item.ImageUrl,
+            ImageUrl = leadImage.Length > 0 ? AbsoluteUrl(leadImage, item.Url) : item.ImageUrl,
             Title = heading.Length > 0 ? heading : item.Title,
         };
 
@@ -137,10 +137,11 @@ public partial class NewsService
         return article;
     }
 
-    private static string AbsoluteUrl(string href)
+    /// <summary>Relative Adressen gegen die Seite auflösen, auf der sie stehen; eine leere bleibt leer.</summary>
+    private static string AbsoluteUrl(string href, string page = NewsUrl)
     {
-        if (href.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return href;
-        return Uri.TryCreate(new Uri(NewsUrl), href, out var uri) ? uri.ToString() : NewsUrl;
+        if (href.Length == 0 || href.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return href;
+        return Uri.TryCreate(new Uri(page), href, out var uri) ? uri.ToString() : page;
     }
 
     /// <summary>Zeilenumbrüche als Markierung erhalten, Tags entfernen, Entities und Leerraum normalisieren.</summary>

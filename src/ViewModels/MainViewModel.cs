@@ -47,6 +47,8 @@ public class MainViewModel : ObservableObject
     private NewsArticle? _article;
     private bool _articleLoading;
     private string _articleError = "";
+    /// <summary>Zählt geöffnete und geschlossene Beiträge; ein älteres Laden schreibt nichts mehr.</summary>
+    private int _articleLoad;
 
     public MainViewModel()
     {
@@ -249,6 +251,7 @@ public class MainViewModel : ObservableObject
         if (!Settings.ReadNewsInApp) { GameLauncher.OpenUrl(item.Url); return; }
 
         CurrentPage = "news";
+        var load = ++_articleLoad;
         ArticleError = "";
         IsArticleLoading = true;
         // A placeholder built from the list item shows title, date and image while loading. If
@@ -256,13 +259,14 @@ public class MainViewModel : ObservableObject
         Article = new NewsArticle { Title = item.Title, DateText = item.DateText, ImageUrl = item.ImageUrl, Url = item.Url };
         try
         {
-            Article = await _newsService.GetArticleAsync(item);
+            var article = await _newsService.GetArticleAsync(item);
+            if (load == _articleLoad) Article = article;
         }
         catch
         {
-            ArticleError = "Der Beitrag konnte nicht geladen werden. Du kannst ihn im Browser öffnen.";
+            if (load == _articleLoad) ArticleError = "Der Beitrag konnte nicht geladen werden. Du kannst ihn im Browser öffnen.";
         }
-        finally { IsArticleLoading = false; }
+        finally { if (load == _articleLoad) IsArticleLoading = false; }
     }
 
     /// <summary>
@@ -270,6 +274,7 @@ public class MainViewModel : ObservableObject
     /// </summary>
     private void CloseArticle()
     {
+        _articleLoad++;
         Article = null;
         ArticleError = "";
         IsArticleLoading = false;

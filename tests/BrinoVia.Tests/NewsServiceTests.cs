@@ -13,7 +13,7 @@ public class NewsServiceTests
     public async Task GetNewsAsync_ReadsCards()
     {
         TestProxy.Serve(NewsService.NewsUrl, """
-            <a class="card big" href="/news/erster/"><div style="background-image: url('https://seldevia.de/img/1.jpg')"></div>
+            <a class="card big" href="/news/erster/"><div style="background-image: url('/img/1.jpg')"></div>
               <time datetime="2026-03-01T18:30:00+01:00">1. März</time><b>Erster &amp; Bester</b><span class="ex">Kurz<br>gesagt</span></a>
             <a class="card" href="/news/ohne/"><span class="ex">kein Titel</span></a>
             <a class="card" href="https://seldevia.de/news/zweiter/"><b>Zweiter</b></a>
@@ -29,6 +29,7 @@ public class NewsServiceTests
         Assert.Equal("https://seldevia.de/img/1.jpg", first.ImageUrl);
         Assert.Equal(new DateTime(2026, 3, 1, 17, 30, 0, DateTimeKind.Utc), first.Published);
         Assert.Null(items[1].Published);
+        Assert.Equal("", items[1].ImageUrl);
     }
 
     [Fact]
@@ -36,7 +37,7 @@ public class NewsServiceTests
     {
         var item = new NewsItem { Title = "Liste", Url = "https://seldevia.de/news/update/", ImageUrl = "https://seldevia.de/img/klein.jpg" };
         TestProxy.Serve(item.Url, """
-            <article><h1>Großes Update</h1><img class="lead" src="https://seldevia.de/img/lead.jpg">
+            <article><h1>Großes Update</h1><img class="lead" src="lead.jpg">
             <div class="body">
               <h2>Was ist neu?</h2>
               <p>Der Server ist offen.<br>Ab heute gilt:<br>alles neu</p>
@@ -50,7 +51,7 @@ public class NewsServiceTests
         var article = await _service.GetArticleAsync(item);
 
         Assert.Equal("Großes Update", article.Title);
-        Assert.Equal("https://seldevia.de/img/lead.jpg", article.ImageUrl);
+        Assert.Equal("https://seldevia.de/news/update/lead.jpg", article.ImageUrl);
         Assert.Equal(
             [(BlockKind.Heading, "Was ist neu?"), (BlockKind.Paragraph, "Der Server ist offen.\nAb heute gilt: alles neu"),
              (BlockKind.Bullet, "Neue Autos"), (BlockKind.Quote, "Endlich!"), (BlockKind.Heading, "Regeln")],
