@@ -136,18 +136,18 @@ public class GameLauncher
                     // UseShellExecute lets Windows hand the URI to the registered scheme handler.
                     // Without it, the URI would be treated as a file name.
                     Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
-                    return new LaunchResult(LaunchOutcome.Started, $"FiveM wird über die fivem://-Verknüpfung gestartet.", uri);
+                    return new LaunchResult(LaunchOutcome.Started, "FiveM wird über die fivem://-Verknüpfung gestartet.", uri);
 
                 case LaunchMethod.ExeUri:
                     if (exe is null) return NotFound();
                     // The URI is quoted so it arrives as a single argument.
                     Start(exe, $"\"{uri}\"");
-                    return new LaunchResult(LaunchOutcome.Started, $"FiveM wird gestartet und verbindet sich mit SeldeVia.", $"\"{exe}\" \"{uri}\"");
+                    return new LaunchResult(LaunchOutcome.Started, "FiveM wird gestartet und verbindet sich mit SeldeVia.", $"\"{exe}\" \"{uri}\"");
 
                 case LaunchMethod.ExePlusConnect:
                     if (exe is null) return NotFound();
                     Start(exe, $"+connect {address}");
-                    return new LaunchResult(LaunchOutcome.Started, $"FiveM wird mit +connect gestartet.", $"\"{exe}\" +connect {address}");
+                    return new LaunchResult(LaunchOutcome.Started, "FiveM wird mit +connect gestartet.", $"\"{exe}\" +connect {address}");
 
                 default:
                     return NotFound();

@@ -57,8 +57,7 @@ public class ServerStatusService
         {
             string json = await Http.Client.GetStringAsync(PortalPublicUrl, ct);
             using JsonDocument doc = JsonDocument.Parse(json);
-            JsonElement root = doc.RootElement;
-            if (!root.TryGetProperty("server", out JsonElement server))
+            if (!doc.RootElement.TryGetProperty("server", out JsonElement server))
                 return false;
 
             // Anything other than JSON true counts as offline, including a missing field or the

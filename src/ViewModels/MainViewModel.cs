@@ -223,8 +223,7 @@ public class MainViewModel : ObservableObject
 
     private async Task RefreshExtrasAsync()
     {
-        var stats = await _statusService.GetStatsAsync();
-        Stats = stats;
+        Stats = await _statusService.GetStatsAsync();
         var alerts = await _statusService.GetAlertsAsync();
         Alerts.Clear();
         // Only the first four alerts are shown.
