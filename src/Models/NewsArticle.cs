@@ -1,5 +1,3 @@
-using BrinoVia.Services;
-
 namespace BrinoVia.Models;
 
 public enum BlockKind
@@ -44,20 +42,21 @@ public class NewsArticle
     /// </summary>
     public List<ArticleBlock> Blocks { get; } = [];
 }
-public class NewsItem
-    {
-        public string Title { get; set; } = "";
-        public string Excerpt { get; set; } = "";
-        public string Url { get; set; } = "";
-        public string ImageUrl { get; set; } = "";
-        /// <summary>
-        /// ToLocalTime treats a value of Unspecified kind as UTC. Null gives an empty DateText.
-        /// </summary>
-        public DateTime? Published { get; set; }
 
-        /// <summary>
-        /// Veröffentlichungszeitpunkt in lokaler Zeit und 24-Stunden-Format.
-        /// </summary>
-        public string DateText
-            => Published is { } p ? p.ToLocalTime().ToString("dd.MM.yyyy · HH:mm 'Uhr'") : "";
-    }
+public class NewsItem
+{
+    public string Title { get; set; } = "";
+    public string Excerpt { get; set; } = "";
+    public string Url { get; set; } = "";
+    public string ImageUrl { get; set; } = "";
+    /// <summary>
+    /// ToLocalTime treats a value of Unspecified kind as UTC. Null gives an empty DateText.
+    /// </summary>
+    public DateTime? Published { get; set; }
+
+    /// <summary>
+    /// Veröffentlichungszeitpunkt in lokaler Zeit und 24-Stunden-Format.
+    /// </summary>
+    public string DateText
+        => Published is { } p ? p.ToLocalTime().ToString("dd.MM.yyyy · HH:mm 'Uhr'") : "";
+}
